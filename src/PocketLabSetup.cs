@@ -80,10 +80,10 @@ namespace PocketLabSetup
             close.Click += delegate { Core.Cancel = true; Close(); };
 
             Controls.AddRange(new Control[] { tag, keyLab, keyHint, keyF, destLab, destHint, destF, browse, info, bar, status, go, close });
-            dest.TextChanged += delegate { Refresh2(); };
-            key.TextChanged += delegate { Refresh2(); };
+            dest.TextChanged += delegate { Recheck(); };
+            key.TextChanged += delegate { Recheck(); };
             AcceptButton = go;
-            Refresh2();
+            Recheck();
             // A preset key leaves the caret at its end instead of the whole text selected.
             Shown += delegate { key.SelectionStart = key.TextLength; key.SelectionLength = 0; };
         }
@@ -129,7 +129,7 @@ namespace PocketLabSetup
             TextRenderer.DrawText(g, "Lab", logoF, new Point(84 + w1, titleY), Color.Black, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
         }
 
-        void Refresh2()
+        void Recheck()
         {
             string why = Core.CheckDestination(dest.Text, 0);
             info.Text = why ?? "Для установки нужно около 4 ГБ свободного места. Точный объём проверяется перед скачиванием. Модели скачиваются отдельно в программе.";
@@ -203,10 +203,10 @@ namespace PocketLabSetup
                         MessageBox.Show(this, why, "PocketLab", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         status.Text = ""; bar.Value = 0;
                         // After a failure the inputs are unlocked and worker is cleared before
-                        // Refresh2, so the button state is computed again.
+                        // Recheck, so the button state is computed again.
                         key.Enabled = dest.Enabled = browse.Enabled = true;
                         worker = null;
-                        Refresh2();
+                        Recheck();
                     }));
                 }
             });
