@@ -36,12 +36,11 @@ namespace PocketLabSetup
             DoubleBuffered = true;
             Font captionF = Fonts.S(9.5f);
             var tag = L("ИИ на вашем компьютере: чат, картинки, речь, документы", 84, 58, 440, 22, Font, Ui.Muted);
-            int cy0 = 41;
             var msz = TextRenderer.MeasureText("Pocket", Fonts.X(21f), new Size(400, 60), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
             // The wordmark is centred vertically on y = 41, and the tagline is placed right under
             // its measured height.
-            titleY = cy0 - (msz.Height + 18) / 2;
-            tag.Top = titleY + TextRenderer.MeasureText("Pocket", Fonts.X(21f), new Size(400, 60), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height - 1;
+            titleY = 41 - (msz.Height + 18) / 2;
+            tag.Top = titleY + msz.Height - 1;
 
             int kw = TextRenderer.MeasureText("Ключ покупателя", captionF).Width + 4;
             var keyLab = L("Ключ покупателя", 28, 96, kw, 20, captionF, Ui.Ink);
