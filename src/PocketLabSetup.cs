@@ -1,12 +1,11 @@
 using System;
 using System.IO;
-using System.Web.Script.Serialization;
 using System.Text;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
-using System.IO.Compression;
 using System.Threading;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace PocketLabSetup
@@ -92,11 +91,11 @@ namespace PocketLabSetup
         {
             base.OnPaint(e);
             Graphics g = e.Graphics;
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
             using (var p = Ui.Round(new Rectangle(28, 22, 44, 44), 10))
             using (var b = new SolidBrush(Ui.Primary)) g.FillPath(b, p);
             // logo mark
-            using (var path = new System.Drawing.Drawing2D.GraphicsPath(System.Drawing.Drawing2D.FillMode.Alternate))
+            using (var path = new GraphicsPath(FillMode.Alternate))
             {
                 // With Alternate fill mode, the second figure lies inside the first and is drawn
                 // as a hole.
@@ -112,7 +111,7 @@ namespace PocketLabSetup
                 path.AddLine(27, 29, 34, 29);
                 path.AddArc(30.5f, 22, 7, 7, 90, -180);
                 path.CloseFigure();
-                using (var mx = new System.Drawing.Drawing2D.Matrix())
+                using (var mx = new Matrix())
                 {
                     // The mark is drawn in a 48-unit design box, scaled to 33 px and moved onto
                     // the 44 px tile at (28,22).
@@ -164,7 +163,7 @@ namespace PocketLabSetup
         {
             if (launch != null)
             {
-                try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(launch) { UseShellExecute = true }); }
+                try { Process.Start(new ProcessStartInfo(launch) { UseShellExecute = true }); }
                 catch { }
                 Close(); return;
             }
@@ -229,7 +228,7 @@ namespace PocketLabSetup
         {
             // TLS 1.2 is set before any request is made, because .NET Framework 4.5 does not
             // enable it by default.
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             string srv = Arg(args, "server");
             if (!string.IsNullOrEmpty(srv)) Core.Server = srv;
             bool silent = false;
