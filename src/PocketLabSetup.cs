@@ -178,7 +178,7 @@ namespace PocketLabSetup
                 try
                 {
                     string cmd;
-                    string ver = Core.Install(k, d, new Core.Progress(SetStatus), out cmd);
+                    string ver = Core.Install(k, d, SetStatus, out cmd);
                     // launch is written on the worker before the UI callback re-enables the
                     // button, so it is already set when the button can be clicked again.
                     launch = cmd;
@@ -242,7 +242,7 @@ namespace PocketLabSetup
                 try
                 {
                     string cmd;
-                    string ver = Core.Install(presetKey, presetDir, new Core.Progress(delegate(string t, double f) { }), out cmd);
+                    string ver = Core.Install(presetKey, presetDir, delegate { }, out cmd);
                     // The log is written without a BOM. The first line is "OK <version>" and the
                     // second is the launch command.
                     File.WriteAllText(log, "OK " + ver + "\r\n" + cmd, new UTF8Encoding(false));
