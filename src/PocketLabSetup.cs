@@ -150,10 +150,8 @@ namespace PocketLabSetup
             // before touching controls.
             if (InvokeRequired) { BeginInvoke((Core.Progress)SetStatus, t, f); return; }
             status.Text = t;
-            // The fraction is clamped to 0..1, i.e. 0..1000 on the bar, whose Maximum is 1000. For
-            // example, f = 0.4567 gives 456, and an overshoot such as 1.02 gives 1000 rather than
-            // throwing.
-            bar.Value = (int)Math.Max(0, Math.Min(1000, f * 1000));
+            // The fraction is clamped, so an overshoot fills the bar rather than throwing.
+            bar.Value = (int)Math.Max(0, Math.Min(bar.Maximum, f * bar.Maximum));
         }
         /// <summary>
         /// The same button does two jobs. Once an install has succeeded and set launch, a second
@@ -185,7 +183,7 @@ namespace PocketLabSetup
                     BeginInvoke(new Action(delegate
                     {
                         status.Text = "Версия " + ver + " установлена. Запустите PocketLab и скачайте модели на вкладке «Модели».";
-                        bar.Value = 1000;
+                        bar.Value = bar.Maximum;
                         go.Text = "Запустить";
                         go.Enabled = true;
                         worker = null;
