@@ -180,6 +180,8 @@ namespace PocketLabSetup
                     // launch is written on the worker before the UI callback re-enables the
                     // button, so it is already set when the button can be clicked again.
                     launch = cmd;
+                    // The window may have been closed meanwhile; a gone form takes no more posts.
+                    if (IsDisposed) return;
                     BeginInvoke(new Action(delegate
                     {
                         status.Text = "Версия " + ver + " установлена. Запустите PocketLab и скачайте модели на вкладке «Модели».";
@@ -194,6 +196,7 @@ namespace PocketLabSetup
                     // SetupError messages are shown as they are. Other exceptions get a generic
                     // prefix.
                     string why = (ex is SetupError) ? ex.Message : "Не удалось установить: " + ex.Message;
+                    if (IsDisposed) return;
                     BeginInvoke(new Action(delegate
                     {
                         MessageBox.Show(this, why, "PocketLab", MessageBoxButtons.OK, MessageBoxIcon.Warning);
