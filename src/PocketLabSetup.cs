@@ -162,7 +162,7 @@ namespace PocketLabSetup
             if (launch != null)
             {
                 try { Process.Start(new ProcessStartInfo(launch) { UseShellExecute = true }); }
-                catch { }
+                catch (Exception ex) { MessageBox.Show(this, "Не удалось запустить PocketLab: " + ex.Message, "PocketLab", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 Close(); return;
             }
             go.Enabled = false;
